@@ -88,6 +88,16 @@ namespace ValteNor.Tests {
         }
 
         [Fact]
+        public void PathsThroughASymbolicLinkAreRefused() {
+            using (var link = Process.Start("ln", "-s \"" + Path.Combine(root, "C:", "Downloads") + "\" \"" + Path.Combine(root, "C:", "Link") + "\"")) link.WaitForExit();
+            Assert.Contains("DownloadedPackageVerified=False", Run("--inspect", "--package", "C:/Link/VC_redist.x86.exe", "--log-directory", Logs).Item2);
+            Assert.Equal(1603 & 0xff, Run("--package", "C:/Link/VC_redist.x86.exe", "--log-directory", Logs).Item1);
+            Assert.Empty(LogFiles("VCRuntimeX86_*"));
+            Assert.Equal(1603 & 0xff, Run("--package", Package, "--log-directory", "C:/Link/Logs").Item1);
+            Assert.False(Directory.Exists(Path.Combine(root, "C:", "Downloads", "Logs")));
+        }
+
+        [Fact]
         public void BadCommandLineGives87AndAPathWithoutDriveLetterFails() {
             Assert.Equal(87, Run("--package", Package).Item1);
             Assert.Equal(87, Run("--package", Package, "--log-directory", Logs, "--force").Item1);
