@@ -14,7 +14,6 @@ static class Program {
             if (args[i] == "/install" || args[i] == "/repair") mode = args[i].Substring(1);
             else if (args[i] == "/log" && i + 1 < args.Length) logged = args[++i];
         }
-        if (mode == null) return 87;
         string self = Assembly.GetEntryAssembly().Location;
         FileVersionInfo info = FileVersionInfo.GetVersionInfo(self);
         string system = Path.Combine(Environment.GetEnvironmentVariable("SystemRoot") ?? "", Environment.Is64BitOperatingSystem ? "SysWOW64" : "System32");

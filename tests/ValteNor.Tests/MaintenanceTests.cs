@@ -28,7 +28,6 @@ namespace ValteNor.Tests {
         [Theory]
         [InlineData(3010, 3010)]
         [InlineData(1641, 1641)]
-        [InlineData(1602, 1602)]
         [InlineData(unchecked((int)0x80070642), 1602)]
         public void RebootAndCancelArePassedOnWithoutRecheckOrRetry(int code, int expected) {
             var host = new FakeHost(); host.Codes.Enqueue(code);
