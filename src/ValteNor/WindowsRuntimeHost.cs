@@ -151,18 +151,18 @@ namespace ValteNor {
 
     static class MicrosoftSignature {
         [DllImport("wintrust.dll", SetLastError = false, ExactSpelling = true)] static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] struct FileInfo { public uint Size; [MarshalAs(UnmanagedType.LPWStr)] public string Path; public IntPtr File; public IntPtr Subject; }
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] struct TrustFileInfo { public uint Size; [MarshalAs(UnmanagedType.LPWStr)] public string Path; public IntPtr File; public IntPtr Subject; }
         struct TrustData { public uint Size; public IntPtr Policy, Sip; public uint UI, Revocation, Union; public IntPtr File; public uint StateAction; public IntPtr State, Url; public uint Flags, Context; }
         internal static bool IsValid(string path) {
-            FileInfo file = new FileInfo { Size = (uint)Marshal.SizeOf(typeof(FileInfo)), Path = path };
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(FileInfo)));
+            TrustFileInfo file = new TrustFileInfo { Size = (uint)Marshal.SizeOf(typeof(TrustFileInfo)), Path = path };
+            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(TrustFileInfo)));
             Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
             TrustData data = new TrustData { Size = (uint)Marshal.SizeOf(typeof(TrustData)), UI = 2, Union = 1, File = ptr, StateAction = 1, Flags = 0x1000 };
             try {
                 Marshal.StructureToPtr(file, ptr, false);
                 if (WinVerifyTrust(new IntPtr(-1), ref action, ref data) != 0) return false;
                 using (var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) return Regex.IsMatch(cert.Subject, @"(?:^|,\s*)O=Microsoft Corporation(?:,|$)", RegexOptions.IgnoreCase);
-            } finally { data.StateAction = 2; WinVerifyTrust(new IntPtr(-1), ref action, ref data); Marshal.DestroyStructure(ptr, typeof(FileInfo)); Marshal.FreeHGlobal(ptr); }
+            } finally { data.StateAction = 2; WinVerifyTrust(new IntPtr(-1), ref action, ref data); Marshal.DestroyStructure(ptr, typeof(TrustFileInfo)); Marshal.FreeHGlobal(ptr); }
         }
     }
 }
