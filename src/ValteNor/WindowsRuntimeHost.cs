@@ -133,10 +133,10 @@ namespace ValteNor {
                 if (!VerifyPackage(package)) return 1603;
                 operation++;
                 string mode = repair ? "repair" : "install";
-                string logged = Path.Combine(logDirectory, "VCRuntimeX86_" + mode + "_" + suffix + "_" + operation + ".log");
-                Log("Starting " + mode + " of " + package.Version + ". Log: " + logged);
+                string installerLog = Path.Combine(logDirectory, "VCRuntimeX86_" + mode + "_" + suffix + "_" + operation + ".log");
+                Log("Starting " + mode + " of " + package.Version + ". Log: " + installerLog);
                 using (var process = new Process()) {
-                    process.StartInfo = new ProcessStartInfo(package.Path, "/" + mode + " /quiet /norestart /log \"" + logged + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(package.Path) };
+                    process.StartInfo = new ProcessStartInfo(package.Path, "/" + mode + " /quiet /norestart /log \"" + installerLog + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(package.Path) };
                     if (!process.Start()) return 1603;
                     process.WaitForExit();
                     Log(mode + " exit: " + process.ExitCode + "; normalized=" + Maintenance.NormalizeExit(process.ExitCode));
