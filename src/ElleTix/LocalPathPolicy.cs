@@ -24,8 +24,7 @@ namespace ElleTix {
                         }
                     }
                 }
-                DirectoryInfo parent = Directory.GetParent(current);
-                current = parent == null ? null : parent.FullName;
+                current = Directory.GetParent(current)?.FullName;
             }
         }
     }
