@@ -9,10 +9,10 @@ using Microsoft.Win32;
 
 static class Program {
     static int Main(string[] args) {
-        string mode = null, logged = null;
+        string mode = null, installerLog = null;
         for (int i = 0; i < args.Length; i++) {
             if (args[i] == "/install" || args[i] == "/repair") mode = args[i].Substring(1);
-            else if (args[i] == "/log" && i + 1 < args.Length) logged = args[++i];
+            else if (args[i] == "/log" && i + 1 < args.Length) installerLog = args[++i];
         }
         string self = Assembly.GetEntryAssembly().Location;
         FileVersionInfo info = FileVersionInfo.GetVersionInfo(self);
@@ -26,7 +26,7 @@ static class Program {
             runtime.SetValue("Installed", 1, RegistryValueKind.DWord);
             runtime.SetValue("Version", version);
         }
-        if (logged != null) File.AppendAllText(logged, mode + ": copied " + dll + "; registered Installed=1, Version=" + version + Environment.NewLine);
+        if (installerLog != null) File.AppendAllText(installerLog, mode + ": copied " + dll + "; registered Installed=1, Version=" + version + Environment.NewLine);
         return 0;
     }
 }
